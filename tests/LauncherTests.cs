@@ -25,6 +25,19 @@ namespace TorneLor.Tests
             return list;
         }
 
+        // The launcher's window, shown as the program shows it, for the body to act on.
+        static void Launcher(Action<MainForm> body, params Tuple<string, Action<Form>>[] steps)
+        {
+            Ui.Run(() =>
+            {
+                using (MainForm form = new MainForm())
+                {
+                    form.Show();
+                    body(form);
+                }
+            }, steps);
+        }
+
         [Fact]
         public void SchoolListSurvivesRestart()
         {
@@ -43,15 +56,11 @@ namespace TorneLor.Tests
         public void AddSchoolSavesAndSelectsIt()
         {
             School selected = null;
-            Ui.Run(() =>
+            Launcher(form =>
             {
-                using (MainForm form = new MainForm())
-                {
-                    form.Show();
-                    Ui.Click(form, "+ Add school");
-                    Ui.Click(form, "+ Add school");
-                    selected = Ui.Find<ListBox>(form, null).SelectedItem as School;
-                }
+                Ui.Click(form, "+ Add school");
+                Ui.Click(form, "+ Add school");
+                selected = Ui.Find<ListBox>(form, null).SelectedItem as School;
             },
                 // A blank name falls back to the address; a 3-character address is dropped.
                 Ui.On("Add a school", f => Ui.Fill(f, " ", " greenhill.example/ ")),
@@ -66,14 +75,10 @@ namespace TorneLor.Tests
         {
             Store.Save(Schools("Green Hill", "greenhill.example", "Oak", "oak.example"));
             string asked = null;
-            Ui.Run(() =>
+            Launcher(form =>
             {
-                using (MainForm form = new MainForm())
-                {
-                    form.Show();
-                    Ui.Find<ListBox>(form, null).SelectedIndex = 1;
-                    Ui.Click(form, "Remove");
-                }
+                Ui.Find<ListBox>(form, null).SelectedIndex = 1;
+                Ui.Click(form, "Remove");
             },
                 Ui.On("TorneLor", f => { asked = Ui.Said(f); Ui.Click(f, "Yes"); }));
 
@@ -85,14 +90,7 @@ namespace TorneLor.Tests
         public void TileOpensThePageInEdgeWithTheSchoolsProfile()
         {
             Store.Save(Schools("Green Hill", " greenhill.example// "));
-            Ui.Run(() =>
-            {
-                using (MainForm form = new MainForm())
-                {
-                    form.Show();
-                    Ui.Click(form, "📄  Result checker");
-                }
-            });
+            Launcher(form => Ui.Click(form, "📄  Result checker"));
 
             string start = Ui.EdgeStarts();
             Assert.StartsWith("--app=https://greenhill.example/results --user-data-dir=" + Path.Combine(Ui.Home, "data") + "/TorneLor\\App\\httpsgreenhillexample ", start);
@@ -123,14 +121,7 @@ namespace TorneLor.Tests
         {
             // Under the test host, TorneLor.exe's own folder is the host's, which has no kiosk.
             string said = null;
-            Ui.Run(() =>
-            {
-                using (MainForm form = new MainForm())
-                {
-                    form.Show();
-                    Ui.Click(form, "💻  CBT exam kiosk");
-                }
-            },
+            Launcher(form => Ui.Click(form, "💻  CBT exam kiosk"),
                 Ui.On("TorneLor", f => { said = Ui.Said(f); Ui.Click(f, "OK"); }));
 
             Assert.Equal("TorneLor-CBT.exe was not found next to TorneLor.exe.", said);
@@ -160,16 +151,12 @@ namespace TorneLor.Tests
                 File.WriteAllText(Path.Combine(Ui.ConfigDir, "update-url.txt"), "http://127.0.0.1:" + port + "/latest.txt\n");
 
                 string shown = null;
-                Ui.Run(() =>
+                Launcher(form =>
                 {
-                    using (MainForm form = new MainForm())
-                    {
-                        form.Show();
-                        // The answer is handled on this thread once it arrives.
-                        LinkLabel l = null;
-                        for (int i = 0; i < 60 && l == null; i++) { Application.DoEvents(); Thread.Sleep(50); l = Ui.Find<LinkLabel>(form, null); }
-                        if (l != null) shown = l.Text;
-                    }
+                    // The answer is handled on this thread once it arrives.
+                    LinkLabel l = null;
+                    for (int i = 0; i < 60 && l == null; i++) { Application.DoEvents(); Thread.Sleep(50); l = Ui.Find<LinkLabel>(form, null); }
+                    if (l != null) shown = l.Text;
                 });
 
                 Assert.Equal(1, asked);
