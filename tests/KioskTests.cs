@@ -134,10 +134,11 @@ namespace TorneLor.Tests
                 Ui.On("TorneLor CBT", f => { said = Ui.Said(f); f.Close(); }),
                 Exit, Pin("123456"));
 
+            string start = Ui.EdgeStarts();
             Assert.True(refused);
             Assert.Equal("Wrong PIN.", said);
-            Assert.StartsWith("--kiosk https://myschool.example/cbt?app=kiosk --edge-kiosk-type=fullscreen ", Ui.EdgeStarts());
-            Assert.Contains(" --user-data-dir=" + Path.Combine(Ui.Home, "data") + "/TorneLor\\CbtKioskProfile", Ui.EdgeStarts());
+            Assert.StartsWith("--kiosk https://myschool.example/cbt?app=kiosk --edge-kiosk-type=fullscreen ", start);
+            Assert.Contains(" --user-data-dir=" + Path.Combine(Ui.Home, "data") + "/TorneLor\\CbtKioskProfile", start);
             Assert.False(Directory.Exists(profile));
         }
     }
