@@ -11,7 +11,7 @@ typedef void *HANDLE;
 HANDLE SetWindowsHookEx(int id, void *proc, HANDLE module, uint32_t thread) { return (HANDLE)1; }
 int UnhookWindowsHookEx(HANDLE hook) { return 1; }
 HANDLE CallNextHookEx(HANDLE hook, int code, HANDLE wparam, HANDLE lparam) { return 0; }
-short GetKeyState(int key) { return 0; }
+short GetAsyncKeyState(int key) { return 0; }
 HANDLE GetForegroundWindow(void) { return 0; }
 int SetForegroundWindow(HANDLE window) { return 0; }
 int ShowWindow(HANDLE window, int show) { return 0; }

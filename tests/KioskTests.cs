@@ -78,6 +78,11 @@ namespace TorneLor.Tests
         {
             Stored("myschool.example", "123456");
 
+            // A settings file another program holds is not taken for a first run, which would
+            // open Settings without the PIN.
+            using (new FileStream(Ini, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Throws<IOException>(() => Config.Load());
+
             // A wrong PIN skips Settings and locks with what is stored.
             Ui.Run(() => Main("--settings"), Ui.On("TorneLor CBT", f => Ui.Fill(f, "654321")), Exit, Pin("123456"));
             Assert.Contains("--kiosk https://myschool.example/cbt?app=kiosk ", Ui.EdgeStarts());

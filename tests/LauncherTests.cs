@@ -50,6 +50,10 @@ namespace TorneLor.Tests
             Assert.Equal("Green   Hill", back[0].Name);
             Assert.Equal("greenhill.example", back[0].Url);
             Assert.Equal("Oak", back[1].Name);
+
+            // A file another program holds is not read as an empty list, which a save would keep.
+            using (new FileStream(Path.Combine(Ui.ConfigDir, "schools.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Throws<IOException>(() => Store.Load());
         }
 
         [Fact]

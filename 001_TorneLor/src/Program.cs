@@ -80,7 +80,9 @@ namespace TorneLor
                     }
                 }
             }
-            catch { /* first run / unreadable — defaults apply */ }
+            // Only a missing file is a first run, where defaults apply; a file that can't be read
+            // is not taken for one, or Settings would open without the PIN and overwrite it.
+            catch (System.IO.FileNotFoundException) { }
             return c;
         }
 
@@ -424,10 +426,11 @@ namespace TorneLor
                 var kb = (Native.KBDLLHOOKSTRUCT)Marshal.PtrToStructure(lParam, typeof(Native.KBDLLHOOKSTRUCT));
                 var key = (Keys)kb.vkCode;
                 // Bit 0x20 of the hook flags means Alt was down for this key. Ctrl and Shift are
-                // not reported there, so they are read separately.
+                // not reported there, so they are read from the keyboard itself: this thread's key
+                // state is not updated for keys typed into Edge.
                 bool alt = (kb.flags & 0x20) != 0;           // Alt held
-                bool ctrl = (Native.GetKeyState((int)Keys.ControlKey) & 0x8000) != 0;
-                bool shift = (Native.GetKeyState((int)Keys.ShiftKey) & 0x8000) != 0;
+                bool ctrl = (Native.GetAsyncKeyState((int)Keys.ControlKey) & 0x8000) != 0;
+                bool shift = (Native.GetAsyncKeyState((int)Keys.ShiftKey) & 0x8000) != 0;
 
                 // Ctrl+Shift+F12 anywhere: technician exit
                 if (ctrl && shift && key == Keys.F12)
@@ -482,8 +485,8 @@ namespace TorneLor
             f.Controls.AddRange(new Control[] { lbl, box, ok, cancel });
             f.AcceptButton = ok; f.CancelButton = cancel;
             // Cancel returns null and OK returns the text, even when it is empty. Callers show
-            // "Wrong PIN" only for a non-null answer.
-            return f.ShowDialog() == DialogResult.OK ? box.Text : null;
+            // "Wrong PIN" only for a non-null answer. The dialog is disposed once it is read.
+            using (f) return f.ShowDialog() == DialogResult.OK ? box.Text : null;
         }
     }
 
@@ -512,7 +515,7 @@ namespace TorneLor
         [DllImport("user32.dll")] public static extern bool UnhookWindowsHookEx(IntPtr hhk);
         [DllImport("user32.dll")] public static extern IntPtr CallNextHookEx(IntPtr hhk, int nCode, IntPtr wParam, IntPtr lParam);
         [DllImport("kernel32.dll")] public static extern IntPtr GetModuleHandle(string lpModuleName);
-        [DllImport("user32.dll")] public static extern short GetKeyState(int nVirtKey);
+        [DllImport("user32.dll")] public static extern short GetAsyncKeyState(int vKey);
         [DllImport("user32.dll")] public static extern IntPtr GetForegroundWindow();
         [DllImport("user32.dll")] public static extern bool SetForegroundWindow(IntPtr hWnd);
         [DllImport("user32.dll")] public static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);

@@ -47,8 +47,10 @@ namespace TorneLor
                 using (var b = new System.Drawing.Drawing2D.LinearGradientBrush(header.ClientRectangle, Color.FromArgb(79, 70, 229), Color.FromArgb(192, 38, 211), 0f))
                     e.Graphics.FillRectangle(b, header.ClientRectangle);
                 e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-                e.Graphics.DrawString("TorneLor", new Font("Segoe UI", 24F, FontStyle.Bold), Brushes.White, 24, 16);
-                e.Graphics.DrawString("Everything your school runs on — in one colourful place.", new Font("Segoe UI", 10F), Brushes.White, 28, 64);
+                using (Font big = new Font("Segoe UI", 24F, FontStyle.Bold))
+                    e.Graphics.DrawString("TorneLor", big, Brushes.White, 24, 16);
+                using (Font small = new Font("Segoe UI", 10F))
+                    e.Graphics.DrawString("Everything your school runs on — in one colourful place.", small, Brushes.White, 28, 64);
             };
             // Without this a resize repaints only the exposed strip and the gradient shows seams.
             header.Resize += delegate { header.Invalidate(); };
@@ -189,8 +191,10 @@ namespace TorneLor
                 e.Graphics.FillRectangle(bg, e.Bounds);
             // Indexes into the list, not Items; Refill keeps both in the same order.
             School sch = schools[e.Index];
-            e.Graphics.DrawString(sch.Name, new Font("Segoe UI", 10F, FontStyle.Bold), Brushes.Black, e.Bounds.X + 8, e.Bounds.Y + 2);
-            e.Graphics.DrawString(Store.Base(sch.Url), new Font("Segoe UI", 8F), Brushes.DimGray, e.Bounds.X + 8, e.Bounds.Y + 18);
+            using (Font bold = new Font("Segoe UI", 10F, FontStyle.Bold))
+                e.Graphics.DrawString(sch.Name, bold, Brushes.Black, e.Bounds.X + 8, e.Bounds.Y + 2);
+            using (Font small = new Font("Segoe UI", 8F))
+                e.Graphics.DrawString(Store.Base(sch.Url), small, Brushes.DimGray, e.Bounds.X + 8, e.Bounds.Y + 18);
         }
 
         private void Refill()
@@ -221,10 +225,14 @@ namespace TorneLor
             Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(348, 146), Size = new Size(76, 34) };
             f.Controls.AddRange(new Control[] { l1, n, l2, a, ok, cancel });
             f.AcceptButton = ok; f.CancelButton = cancel;
-            // Addresses shorter than four characters are dropped without a message.
-            if (f.ShowDialog(this) != DialogResult.OK || a.Text.Trim().Length < 4) return;
-            // A blank name falls back to the address, so every entry has something to show.
-            schools.Add(new School { Name = n.Text.Trim().Length > 0 ? n.Text.Trim() : a.Text.Trim(), Url = a.Text.Trim() });
+            // The dialog is disposed when this ends, after its text boxes are read.
+            using (f)
+            {
+                // Addresses shorter than four characters are dropped without a message.
+                if (f.ShowDialog(this) != DialogResult.OK || a.Text.Trim().Length < 4) return;
+                // A blank name falls back to the address, so every entry has something to show.
+                schools.Add(new School { Name = n.Text.Trim().Length > 0 ? n.Text.Trim() : a.Text.Trim(), Url = a.Text.Trim() });
+            }
             Store.Save(schools);
             // Selects the new entry, which Refill appended last.
             Refill(); list.SelectedIndex = schools.Count - 1;

@@ -20,11 +20,13 @@ namespace TorneLor
                     {
                         string[] p = line.Split(new char[] { '|' });
                         // Lines that do not split into exactly two fields, or have a blank
-                        // address, are skipped; a read failure returns what was gathered so far.
+                        // address, are skipped.
                         if (p.Length == 2 && p[1].Trim().Length > 0) list.Add(new School { Name = p[0].Trim(), Url = p[1].Trim() });
                     }
             }
-            catch { }
+            // Only a missing file gives an empty list; a file that can't be read is not taken for
+            // an empty one, or the next save would overwrite the schools in it.
+            catch (FileNotFoundException) { }
             return list;
         }
 
@@ -32,9 +34,9 @@ namespace TorneLor
         {
             Directory.CreateDirectory(Dir);
             List<string> lines = new List<string>();
-            // A '|' in a name becomes a space so the line still splits into two fields on load;
-            // the address is written as is.
-            foreach (School s in list) lines.Add(s.Name.Replace("|", " ") + "|" + s.Url);
+            // A '|' in a name becomes a space and one in the address is percent-encoded, so the
+            // line still splits into two fields on load.
+            foreach (School s in list) lines.Add(s.Name.Replace("|", " ") + "|" + s.Url.Replace("|", "%7C"));
             System.IO.File.WriteAllLines(File, lines.ToArray());
         }
 
