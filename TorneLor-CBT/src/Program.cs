@@ -145,10 +145,10 @@ namespace TorneLor
             var title = new Label { Text = "TorneLor CBT", Font = new System.Drawing.Font("Segoe UI", 18F, System.Drawing.FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(79, 70, 229), Location = new System.Drawing.Point(20, 14), AutoSize = true };
             var sub = new Label { Text = "Exam kiosk: locks this computer to the school's CBT until the exam is over.", Location = new System.Drawing.Point(22, 52), AutoSize = true, ForeColor = System.Drawing.Color.DimGray };
 
-            var l1 = new Label { Text = "School address (e.g. myschool.example)", Location = new System.Drawing.Point(22, 90), AutoSize = true };
+            var urlLabel = new Label { Text = "School address (e.g. myschool.example)", Location = new System.Drawing.Point(22, 90), AutoSize = true };
             url.SetBounds(22, 114, 476, 28); url.Text = c.Url;
 
-            var l2 = new Label { Text = "Technician PIN (last-resort exit for ICT staff)", Location = new System.Drawing.Point(22, 154), AutoSize = true };
+            var pinLabel = new Label { Text = "Technician PIN (last-resort exit for ICT staff)", Location = new System.Drawing.Point(22, 154), AutoSize = true };
             pin.SetBounds(22, 178, 230, 28); pin.UseSystemPasswordChar = true;
             pin2.SetBounds(268, 178, 230, 28); pin2.UseSystemPasswordChar = true;
             var note = new Label { Text = string.IsNullOrEmpty(c.PinHash) ? "Type it twice. At least 6 digits." : "Leave blank to keep the current PIN.", Location = new System.Drawing.Point(22, 210), AutoSize = true, ForeColor = System.Drawing.Color.DimGray };
@@ -157,7 +157,7 @@ namespace TorneLor
             var cancel = new Button { Text = "Cancel", Location = new System.Drawing.Point(270, 270), Size = new System.Drawing.Size(96, 36), DialogResult = DialogResult.Cancel };
             ok.Click += Save; AcceptButton = ok; CancelButton = cancel;
 
-            Controls.AddRange(new Control[] { title, sub, l1, url, l2, pin, pin2, note, ok, cancel });
+            Controls.AddRange(new Control[] { title, sub, urlLabel, url, pinLabel, pin, pin2, note, ok, cancel });
         }
 
         void Save(object s, EventArgs e)
@@ -413,7 +413,7 @@ namespace TorneLor
             foreach (var cls in new[] { "Shell_TrayWnd", "Shell_SecondaryTrayWnd" })
             {
                 var t = Native.FindWindow(cls, null);
-                if (t != IntPtr.Zero) Native.ShowWindow(t, show ? 5 : 0); // 5 = show, 0 = hide
+                if (t != IntPtr.Zero) Native.ShowWindow(t, show ? Native.SW_SHOW : Native.SW_HIDE);
             }
         }
 
