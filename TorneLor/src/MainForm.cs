@@ -60,16 +60,16 @@ namespace TorneLor
             Label title = new Label { Text = "My schools", Dock = DockStyle.Top, Height = 30, Font = new Font("Segoe UI", 11F, FontStyle.Bold) };
             list.Dock = DockStyle.Fill; list.BorderStyle = BorderStyle.None; list.ItemHeight = 34;
             list.DrawMode = DrawMode.OwnerDrawFixed;
-            list.DrawItem += new DrawItemEventHandler(DrawSchool);
+            list.DrawItem += DrawSchool;
             // With nothing selected, OpenPath falls through to the add dialog instead of opening
             // anything.
             list.DoubleClick += delegate { OpenPath("/portal"); };
-            FlowLayoutPanel list_actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(0, 8, 0, 0) };
-            list_actions.Controls.Add(Btn("+ Add school", Color.FromArgb(79, 70, 229), delegate { AddSchool(); }));
-            list_actions.Controls.Add(Btn("Remove", Color.FromArgb(100, 116, 139), delegate { RemoveSchool(); }));
+            FlowLayoutPanel listActions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, FlowDirection = FlowDirection.LeftToRight, Padding = new Padding(0, 8, 0, 0) };
+            listActions.Controls.Add(Btn("+ Add school", Color.FromArgb(79, 70, 229), delegate { AddSchool(); }));
+            listActions.Controls.Add(Btn("Remove", Color.FromArgb(100, 116, 139), delegate { RemoveSchool(); }));
             left.Controls.Add(list);
             left.Controls.Add(title);
-            left.Controls.Add(list_actions);
+            left.Controls.Add(listActions);
 
             // right: launch tiles
             FlowLayoutPanel right = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
@@ -105,7 +105,7 @@ namespace TorneLor
             }
             catch { }
             WebClient wc = new WebClient();
-            wc.DownloadStringCompleted += new DownloadStringCompletedEventHandler(delegate(object s, DownloadStringCompletedEventArgs e)
+            wc.DownloadStringCompleted += delegate(object s, DownloadStringCompletedEventArgs e)
             {
                 // Network errors and cancellation are silent; no link is shown.
                 if (e.Error != null || e.Cancelled) return;
@@ -127,14 +127,14 @@ namespace TorneLor
                     Font = new Font("Segoe UI", 10F, FontStyle.Bold),
                     Location = new Point(28, 84)
                 };
-                link.LinkClicked += new LinkLabelLinkClickedEventHandler(delegate(object o2, LinkLabelLinkClickedEventArgs e2)
+                link.LinkClicked += delegate
                 {
                     try { Process.Start(page); } catch { }
-                });
+                };
                 // The completed event is raised on the thread that started the download, here the
                 // UI thread, so adding the control directly is allowed.
                 header.Controls.Add(link);
-            });
+            };
             try
             {
                 // Adds TLS 1.2 to the enabled protocols without removing the ones already set.
@@ -217,21 +217,21 @@ namespace TorneLor
         {
             Form f = new Form { Text = "Add a school", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
                 ClientSize = new Size(440, 200), MaximizeBox = false, MinimizeBox = false, Font = Font };
-            Label l1 = new Label { Text = "School name", Location = new Point(16, 14), AutoSize = true };
-            TextBox n = new TextBox { Location = new Point(16, 38), Width = 408 };
-            Label l2 = new Label { Text = "Address (e.g. myschool.campushub.example)", Location = new Point(16, 76), AutoSize = true };
-            TextBox a = new TextBox { Location = new Point(16, 100), Width = 408 };
+            Label nameLabel = new Label { Text = "School name", Location = new Point(16, 14), AutoSize = true };
+            TextBox name = new TextBox { Location = new Point(16, 38), Width = 408 };
+            Label addressLabel = new Label { Text = "Address (e.g. myschool.campushub.example)", Location = new Point(16, 76), AutoSize = true };
+            TextBox address = new TextBox { Location = new Point(16, 100), Width = 408 };
             Button ok = new Button { Text = "Add", DialogResult = DialogResult.OK, Location = new Point(268, 146), Size = new Size(76, 34) };
             Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(348, 146), Size = new Size(76, 34) };
-            f.Controls.AddRange(new Control[] { l1, n, l2, a, ok, cancel });
+            f.Controls.AddRange(new Control[] { nameLabel, name, addressLabel, address, ok, cancel });
             f.AcceptButton = ok; f.CancelButton = cancel;
             // The dialog is disposed when this ends, after its text boxes are read.
             using (f)
             {
                 // Addresses shorter than four characters are dropped without a message.
-                if (f.ShowDialog(this) != DialogResult.OK || a.Text.Trim().Length < 4) return;
+                if (f.ShowDialog(this) != DialogResult.OK || address.Text.Trim().Length < 4) return;
                 // A blank name falls back to the address, so every entry has something to show.
-                schools.Add(new School { Name = n.Text.Trim().Length > 0 ? n.Text.Trim() : a.Text.Trim(), Url = a.Text.Trim() });
+                schools.Add(new School { Name = name.Text.Trim().Length > 0 ? name.Text.Trim() : address.Text.Trim(), Url = address.Text.Trim() });
             }
             Store.Save(schools);
             // Selects the new entry, which Refill appended last.

@@ -18,7 +18,7 @@ namespace TorneLor
                 if (System.IO.File.Exists(File))
                     foreach (string line in System.IO.File.ReadAllLines(File))
                     {
-                        string[] p = line.Split(new char[] { '|' });
+                        string[] p = line.Split('|');
                         // Lines that do not split into exactly two fields, or have a blank
                         // address, are skipped.
                         if (p.Length == 2 && p[1].Trim().Length > 0) list.Add(new School { Name = p[0].Trim(), Url = p[1].Trim() });
@@ -43,7 +43,7 @@ namespace TorneLor
         public static string Base(string url)
         {
             // Trailing slashes go so that appending a path such as "/portal" gives a single slash.
-            string u = url.Trim().TrimEnd(new char[] { '/' });
+            string u = url.Trim().TrimEnd('/');
             if (!u.StartsWith("http", StringComparison.OrdinalIgnoreCase))
                 u = (u.Contains("localhost") ? "http://" : "https://") + u;
             return u;
